@@ -72,7 +72,8 @@ public class ServerState(SeedData seed)
         }
     }
 
-    /// <summary>Runs an action for the bearer of a valid token, inside the tenant when one is named.</summary>
+    /// <summary>Runs an action for the bearer of a valid token, inside the tenant when one is named.
+    /// Results are built in full under the lock.</summary>
     public IResult With(HttpContext http, string? tenant, Func<SignIn, IResult> action)
     {
         var header = http.Request.Headers.Authorization.ToString();
@@ -113,9 +114,9 @@ public class ServerState(SeedData seed)
     }
 
     public IResult Directory(string tenant) => Results.Ok(seed.Users.Where(user => user.Tenant == tenant)
-        .Select(user => new { name = user.Name, extensions = user.Extensions.Select(extension => new { extension.Id, extension.Number }), presence = PresenceOf(user) }));
+        .Select(user => new { name = user.Name, extensions = user.Extensions.Select(extension => new { extension.Id, extension.Number }), presence = PresenceOf(user) }).ToArray());
 
-    public IResult Contacts(SignIn signIn) => Results.Ok(contacts[signIn.User.Id]);
+    public IResult Contacts(SignIn signIn) => Results.Ok(contacts[signIn.User.Id].ToArray());
 
     public IResult AddContact(SignIn signIn, Contact body)
     {
@@ -131,11 +132,11 @@ public class ServerState(SeedData seed)
     {
         var own = signIn.User.Extensions.Select(extension => extension.Number).ToHashSet();
         return Results.Ok(seed.Calls.Where(call => own.Contains(call.From) || own.Contains(call.To)).OrderByDescending(call => call.When)
-            .Select(call => new { identity = call.Id, number = own.Contains(call.From) ? call.To : call.From, from = call.From, to = call.To, whenIso = call.When }));
+            .Select(call => new { identity = call.Id, number = own.Contains(call.From) ? call.To : call.From, from = call.From, to = call.To, whenIso = call.When }).ToArray());
     }
 
     public IResult Notes(string callId) => Results.Ok(notes.Where(note => note.CallId == callId && !note.Pending)
-        .Select(note => new { note = note.Text, createdAtIso = note.CreatedAt.ToString("O"), author = new { id = note.Author.Id, name = note.Author.Name } }));
+        .Select(note => new { note = note.Text, createdAtIso = note.CreatedAt.ToString("O"), author = new { id = note.Author.Id, name = note.Author.Name } }).ToArray());
 
     /// <summary>A repeated send with the same draft Id stores nothing new; a note for a call that is
     /// not known yet is kept as pending.</summary>
