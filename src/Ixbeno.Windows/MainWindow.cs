@@ -201,11 +201,11 @@ public partial class MainWindow : Window
             // they cannot write into the new tenant's data.
             if (current.Tenant?.Slug != Tenant || current.Device.PreferredExtension?.Id != context?.Device.PreferredExtension?.Id)
             {
-                await phone.StopAsync();
-                if (expected != epoch) return;
                 // An account left without a tenant cannot enter again, so the session ends on the
                 // login screen and EnterAsync throws the reason for Run to show.
                 if (current.Tenant == null) { await ClearUiAsync(); await EnterAsync(current); }
+                await phone.StopAsync();
+                if (expected != epoch) return;
                 foreach (var window in OwnedWindows.Cast<Window>().ToArray()) window.Close();
                 // EnterAsync increments the epoch again. The increment here also invalidates work
                 // that started under the old context before EnterAsync runs.
